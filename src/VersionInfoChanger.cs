@@ -78,9 +78,9 @@ namespace ElectricitySetupProject
 
             foreach (var dll in dlls)
             {
-                // The processes are started without waiting, so stamping may still be running
-                // while the files are collected and packaged.
-                Process.Start(new ProcessStartInfo(Path.Combine(SetVerInfoDirectory, SetVerInfoFileName), dll));
+                // Waits for each stamp, so the files are collected and packaged only once stamped;
+                // the path is quoted, as it may hold spaces.
+                Process.Start(new ProcessStartInfo(Path.Combine(SetVerInfoDirectory, SetVerInfoFileName), $"\"{dll}\""))?.WaitForExit();
             }
         }
     }
