@@ -49,7 +49,7 @@ namespace ElectricitySetupProject
                 project,
                 When.After, 
                 Step.RemoveFiles, 
-                Condition.Installed, 
+                Condition.Installed & Condition.NOT_BeingRemoved, 
                 new List<string> { "Galmeria.SetupCommon.dll", "RevitAddInUtility.dll" });
 
             // При удалении.
@@ -141,9 +141,9 @@ namespace ElectricitySetupProject
             }
             catch (Exception e)
             {
-                // Shows the error to the user because Failure alone rolls back the install with no
-                // useful message.
-                System.Windows.Forms.MessageBox.Show(e.Message);
+                // Reports the error through the installer because Failure alone rolls back the install
+                // with no useful message; it is shown when there is a UI, and only logged when silent.
+                session.Message(InstallMessage.Error, new Record { FormatString = e.Message });
                 return ActionResult.Failure;
             }
 
@@ -188,7 +188,7 @@ namespace ElectricitySetupProject
             }
             catch (Exception e)
             {
-                System.Windows.Forms.MessageBox.Show(e.Message);
+                session.Message(InstallMessage.Error, new Record { FormatString = e.Message });
                 return ActionResult.Failure;
             }
 

@@ -110,7 +110,7 @@ namespace ElectricitySetupProject
 
             // Waits for setupbld so the exe exists before it is signed; a failed start returns
             // null and is skipped.
-            Process.Start(setupBld, $"-out \"{setupExe}\" -mpsu \"{msi}\" -setup {smallSetup}")?.WaitForExit();
+            Process.Start(setupBld, $"-out \"{setupExe}\" -mpsu \"{msi}\" -setup \"{smallSetup}\"")?.WaitForExit();
 
             SignFile(setupExe);
         }
@@ -164,7 +164,7 @@ namespace ElectricitySetupProject
             // Subfolders of the build output are added recursively, and the Redistributable folder
             // is then added next to them.
             var dirs = Directory.EnumerateDirectories(assemblyDirectory)
-                .Select(d => CreateDir(assemblyDirectory, Path.GetFileName(d)));
+                .Select(d => CreateDir(assemblyDirectory, Path.GetFileName(d), usersPermission: GenericPermission.Execute | GenericPermission.Read));
             binaries.AddRange(dirs);
 
             AddRedistributable(binaries, setupInfoProvider);
@@ -238,14 +238,16 @@ namespace ElectricitySetupProject
         /// <param name="dataDirectory">Путь к папке с файлами.</param>
         /// <param name="relativePath">Путь внутри папки с файлами.</param>
         /// <param name="filePattern">Шаблон имени файла, если нужно выбрать определённые файлы, а не все.</param>
+        /// <param name="usersPermission">Права Users и Everyone; запись нужна только папкам данных, не программы.</param>
         /// <returns>Папка с данными.</returns>
-        private static Dir CreateDir(string dataDirectory, string relativePath, string filePattern = null)
+        private static Dir CreateDir(string dataDirectory, string relativePath, string filePattern = null,
+            GenericPermission usersPermission = GenericPermission.Execute | GenericPermission.Read | GenericPermission.Write)
         {
             var fullDirectoryPath = Path.Combine(dataDirectory, relativePath);
 
             var dataDirFiles = new List<WixEntity>();
             var dirs = Directory.EnumerateDirectories(fullDirectoryPath)
-                .Select(d => CreateDir(fullDirectoryPath, Path.GetFileName(d)));
+                .Select(d => CreateDir(fullDirectoryPath, Path.GetFileName(d), usersPermission: usersPermission));
             var files = Directory.EnumerateFiles(fullDirectoryPath, filePattern ?? "*")
                 .Select(f => new File(f));
 
@@ -256,9 +258,9 @@ namespace ElectricitySetupProject
             {
                 Permissions = new DirPermission[]
                 {
-                    new DirPermission("Users", GenericPermission.Execute | GenericPermission.Read | GenericPermission.Write),
+                    new DirPermission("Users", usersPermission),
                     new DirPermission("Administrators", GenericPermission.Execute | GenericPermission.Read | GenericPermission.Write),
-                    new DirPermission("Everyone", GenericPermission.Execute | GenericPermission.Read | GenericPermission.Write)
+                    new DirPermission("Everyone", usersPermission)
                 }
             };
 
@@ -381,11 +383,14 @@ namespace ElectricitySetupProject
                 UseShellExecute = false
             };
 
-            var process = new Process
+            using var process = new Process
             {
                 StartInfo = processStartInfo
             };
             process.Start();
+            // Both pipes are drained while the batch runs, so a full pipe cannot stall it.
+            var output = process.StandardOutput.ReadToEndAsync();
+            process.BeginErrorReadLine();
             // A one-minute limit per run; the console is reset to the real stdout so the timeout
             // message is still seen.
             if (process.WaitForExit(1000 * 60 * 1) == false)
@@ -394,9 +399,10 @@ namespace ElectricitySetupProject
                 Console.SetOut(stdOut);
 
                 Console.Out.WriteLine("TimeoutException");
+                process.Kill();
                 throw new TimeoutException();
             }
-            var result = process.StandardOutput.ReadToEnd();
+            var result = output.Result;
             return result;
         }
     }

@@ -49,10 +49,9 @@ namespace ElectricitySetupProject
             var applicationInfo = _setupInfoProvider.ApplicationInfo;
             var productName = applicationInfo.ApplicationName;
 
-            // Exclusions match any part of the full path, so a folder name that contains an entry
-            // excludes every DLL beneath it.
+            // Exclusions match the file name only, so the folder's own path excludes nothing.
             var dlls = Directory.EnumerateFiles(directoryPath, "*.dll")
-                .Where(f => !ExcludeFiles.Any(e => f.Contains(e)))
+                .Where(f => !ExcludeFiles.Any(e => Path.GetFileName(f).Contains(e)))
                 .ToList();
 
             // SetVerInfo reads this shared inf file, which is rewritten on each run in codepage

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Xml.Linq;
 using Microsoft.Deployment.WindowsInstaller;
 using Prisarix.SetupCommon;
@@ -41,6 +42,23 @@ namespace ElectricitySetupProject.Tests
                 Assert.Equal(Guid.Parse("C64421EB-EAEE-4A31-8605-CEAC3AE725AA"), Guid.Parse((string)addIn.Element("AddInId")));
                 Assert.Equal("Prisarix.DropshipAddin.DropshipApplication", (string)addIn.Element("FullClassName"));
                 Assert.Equal("Prisarix", (string)addIn.Element("VendorId"));
+            }
+        }
+
+        [Fact]
+        public void CreateAddInActionReportsAFailureWithoutWaitingForAUser()
+        {
+            var blocker = Directory.CreateDirectory(ManifestPath("2016"));
+            try
+            {
+                var action = Task.Run(() => AddInActions.CreateAddInAction(Install()));
+
+                Assert.True(action.Wait(TimeSpan.FromSeconds(30)), "The action waits for a user.");
+                Assert.Equal(ActionResult.Failure, action.Result);
+            }
+            finally
+            {
+                blocker.Delete();
             }
         }
 

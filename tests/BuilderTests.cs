@@ -14,7 +14,7 @@ namespace ElectricitySetupProject.Tests
     /// </summary>
     public sealed class BuilderTests : IDisposable
     {
-        private readonly string _root = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        private readonly string _root = Path.Combine(Path.GetTempPath(), "build " + Path.GetRandomFileName());
 
         private readonly string _builder;
 
@@ -62,6 +62,7 @@ namespace ElectricitySetupProject.Tests
                 new[] { "CreateAddInAction", "CreateAddInAction", "InstallCppRuntimeAction", "RemoveAddInAction" },
                 actions.Where(r => r[2] == "ElectricitySetupProject.exe").Select(r => r[3]).OrderBy(e => e));
             Assert.Contains(actions, r => r[0] == "AddRedestributable" && r[3] == "InstallCppRuntimeAction");
+            Assert.Contains("CreateAddInAction1\t(Installed) AND (NOT (REMOVE=\"ALL\"))\t", Table(msi, "InstallExecuteSequence"));
 
             var inf = File.ReadAllLines(Path.Combine(_root, "src/bin/InstallPack/Tools/SetVerInfo.inf"), Encoding.GetEncoding(1251));
             Assert.Contains("VersionMajor = 1", inf);

@@ -146,12 +146,21 @@ namespace WixSharp
         public static readonly Condition NOT_Installed = new Condition("NOT Installed");
         public static readonly Condition Installed = new Condition("Installed");
         public static readonly Condition BeingRemoved = new Condition("REMOVE=\"ALL\"");
+        public static readonly Condition NOT_BeingRemoved = new Condition("NOT (REMOVE=\"ALL\")");
 
         private readonly string _expression;
 
         private Condition(string expression)
         {
             _expression = expression;
+        }
+
+        /// <summary>
+        /// Оба условия сразу.
+        /// </summary>
+        public static Condition operator &(Condition left, Condition right)
+        {
+            return new Condition($"({left}) AND ({right})");
         }
 
         public override string ToString()

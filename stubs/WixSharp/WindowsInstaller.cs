@@ -23,6 +23,40 @@ namespace Microsoft.Deployment.WindowsInstaller
                 _properties[name] = value;
             }
         }
+
+        /// <summary>
+        /// Передаёт сообщение установщику. Интерфейса здесь нет, поэтому сообщение, как при тихой
+        /// установке, только пишется в журнал (stderr) и никого не ждёт.
+        /// </summary>
+        public MessageResult Message(InstallMessage messageType, Record record)
+        {
+            Console.Error.WriteLine($"{messageType}: {record.FormatString}");
+            return MessageResult.None;
+        }
+    }
+
+    /// <summary>
+    /// Запись с текстом сообщения.
+    /// </summary>
+    public class Record
+    {
+        public string FormatString { get; set; }
+    }
+
+    /// <summary>
+    /// Вид сообщения установщику.
+    /// </summary>
+    public enum InstallMessage
+    {
+        Error = 0x01000000
+    }
+
+    /// <summary>
+    /// Ответ на сообщение; None, когда отвечать некому.
+    /// </summary>
+    public enum MessageResult
+    {
+        None = 0
     }
 
     /// <summary>
