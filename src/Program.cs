@@ -170,7 +170,7 @@ namespace ElectricitySetupProject
             AddRedistributable(binaries, setupInfoProvider);
 
             var binDir = new Dir($@"%ProgramFiles%\{setupInfoProvider.CompanyInfo.CompanyName}\{setupInfoProvider.ApplicationInfo.ApplicationName}",
-                binaries.OfType<WixEntity>().ToArray())
+                binaries.ToArray())
             {
                 IsInstallDir = true
             }; 
@@ -195,7 +195,7 @@ namespace ElectricitySetupProject
 
             var files = new List<WixEntity> { new File(redistPath) };
 
-            var redist = new Dir("Redistributable", files.OfType<WixEntity>().ToArray()) 
+            var redist = new Dir("Redistributable", files.ToArray()) 
             { 
                 Permissions = new DirPermission[]
                 {
@@ -219,7 +219,7 @@ namespace ElectricitySetupProject
             var dirs = Directory.EnumerateDirectories(dataDirectory)
                 .Select(d => CreateDir(dataDirectory, Path.GetFileName(d)));
             var dataDir = new Dir($@"%LocalAppDataFolder%\{setupInfoProvider.CompanyInfo.CompanyName}\{setupInfoProvider.ApplicationInfo.ApplicationName}",
-                dirs.OfType<WixEntity>().ToArray()) 
+                dirs.ToArray<WixEntity>()) 
             { 
                 Permissions = new DirPermission[]
                 {
@@ -251,8 +251,8 @@ namespace ElectricitySetupProject
             var files = Directory.EnumerateFiles(fullDirectoryPath, filePattern ?? "*")
                 .Select(f => new File(f));
 
-            dataDirFiles.AddRange(dirs.OfType<WixEntity>());
-            dataDirFiles.AddRange(files.OfType<WixEntity>());
+            dataDirFiles.AddRange(dirs);
+            dataDirFiles.AddRange(files);
 
             var dir = new Dir(relativePath, dataDirFiles.ToArray())
             {
