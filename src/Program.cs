@@ -49,7 +49,7 @@ namespace ElectricitySetupProject
 
             var project =
                 new ManagedProject(
-                    $"{appInfo.ApplicationName}")
+                    appInfo.ApplicationName)
                 {
                     GUID = appInfo.Guid
                 };
@@ -351,7 +351,7 @@ namespace ElectricitySetupProject
             var dirPath = Path.GetDirectoryName(_jBatFullFilePath) + "\\Certificates\\OEM";
             foreach (var file in Directory.GetFiles(dirPath))
             {
-                var nameWithoutExtension = Path.GetFileNameWithoutExtension(Path.GetFileName(file));
+                var nameWithoutExtension = Path.GetFileNameWithoutExtension(file);
                 // Matches by substring, so every key file whose name contains the certificate name
                 // is tried.
                 if (nameWithoutExtension.Contains(_certificateName))
@@ -402,8 +402,7 @@ namespace ElectricitySetupProject
                 process.Kill();
                 throw new TimeoutException();
             }
-            var result = output.Result;
-            return result;
+            return output.Result;
         }
     }
 
