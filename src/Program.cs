@@ -30,7 +30,7 @@ namespace ElectricitySetupProject
         /// Pause after each signature, probably to let the signing tool release the file before it
         /// is packaged or moved.
         /// </summary>
-        private const int SignTimeoutInMilliseconds = 1000;
+        private const int PauseAfterSigningInMilliseconds = 1000;
         private static readonly JSignerToolPrisarix JSigner = new JSignerToolPrisarix();
 
         /// <summary>
@@ -125,7 +125,7 @@ namespace ElectricitySetupProject
             JSigner.Sign(fileName);
             // Waits briefly so the signed file is not read while the signing tool is still writing
             // it.
-            Thread.Sleep(SignTimeoutInMilliseconds);
+            Thread.Sleep(PauseAfterSigningInMilliseconds);
         }
 
         /// <summary>
@@ -184,8 +184,8 @@ namespace ElectricitySetupProject
         /// <param name="setupInfoProvider">Провайдер информации о продукте.</param>
         private static void AddRedistributable(List<WixEntity> binaries, ISetupInfoProvider setupInfoProvider)
         {
-            var redistCurrent = System.Reflection.Assembly.GetExecutingAssembly().GetDirectory();
-            var redistPath = Path.Combine(redistCurrent, "Redistributable", "vc2005_redist.x64.exe");
+            var builderDirectory = System.Reflection.Assembly.GetExecutingAssembly().GetDirectory();
+            var redistPath = Path.Combine(builderDirectory, "Redistributable", "vc2005_redist.x64.exe");
             // Fails the build early when the runtime installer is missing; the message is just its
             // expected path.
             if (!System.IO.File.Exists(redistPath))
